@@ -493,7 +493,7 @@ namespace GaltaLia
         private static bool IsInside(string child, string parent)
         {
             // The trailing separator keeps "C:\ab\x" from counting as inside "C:\a".
-            string p = TrimEnd(parent) + "\\";
+            string p = TrimEnd(parent) + Path.DirectorySeparatorChar;
             return child.StartsWith(p, StringComparison.OrdinalIgnoreCase);
         }
 

@@ -70,9 +70,9 @@ namespace GaltaLia
         {
             if (string.IsNullOrEmpty(output)) return false;
             // Trailing separators are trimmed so C:\out\ and C:\out compare equal. The added
-            // backslash keeps C:\outer from counting as inside C:\out.
+            // separator keeps C:\outer from counting as inside C:\out.
             string s = Path.GetFullPath(source).TrimEnd('\\', '/'), o = Path.GetFullPath(output).TrimEnd('\\', '/');
-            return string.Equals(s, o, StringComparison.OrdinalIgnoreCase) || o.StartsWith(s + "\\", StringComparison.OrdinalIgnoreCase);
+            return string.Equals(s, o, StringComparison.OrdinalIgnoreCase) || o.StartsWith(s + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>The reason a path will not go to the bin, or null.</summary>
