@@ -27,7 +27,7 @@ namespace GaltaLia
             if (!o.TestOnly)
             {
                 w.Dest = o.DestRoot != null ? Path.GetFullPath(o.DestRoot) : Path.GetDirectoryName(full);
-                if (!Directory.Exists(PathGuard.ForceLong(w.Dest))) throw new DirectoryNotFoundException("풀 곳이 없어요: " + w.Dest);
+                Directory.CreateDirectory(PathGuard.ForceLong(w.Dest));
                 if (o.PropagateZone) w.Zone = ReadZone(full);
             }
             try
@@ -120,9 +120,10 @@ namespace GaltaLia
                 string name = ArchiveName(full);
                 // --no-tar: only the compression comes off, x.tar.gz → x.tar.
                 if (o.NoTar && CompressedTar.IsMatch(name)) return new LibReader(fs, true, password, null, RawName(name));
-                var lib = new LibReader(fs, false, password, o.NameCharset, null);
+                LibReader lib = null;
                 try
                 {
+                    lib = new LibReader(fs, false, password, o.NameCharset, null);
                     lib.Peek();
                     return lib;
                 }
@@ -130,11 +131,13 @@ namespace GaltaLia
                 {
                     // Not an archive libarchive knows: maybe one compressed file (a.txt.gz). Read as is
                     // through no filter at all, it is no archive either.
-                    lib.Dispose();
+                    if (lib != null) lib.Dispose(); else fs.Dispose();
                     fs = Reopen(full, vols);
-                    var raw = new LibReader(fs, true, password, null, RawName(name));
-                    if (raw.FilterCount > 1) return raw;
-                    raw.Dispose();
+                    LibReader raw = null;
+                    try { raw = new LibReader(fs, true, password, null, RawName(name)); }
+                    catch (InvalidDataException) { }
+                    if (raw != null && raw.FilterCount > 1) return raw;
+                    if (raw != null) raw.Dispose();
                     throw new InvalidDataException("압축 파일이 아니거나 모르는 형식이에요: " + Path.GetFileName(full));
                 }
             }
@@ -261,6 +264,8 @@ namespace GaltaLia
                 e.Path = PathGuard.ToSafeRelative(e.RawName);
                 w.P.Current = e.Path ?? e.RawName;
                 w.P.Done = rd.Position;
+                // "." and "./" stand for the destination itself (ISO roots, tar of a folder's contents).
+                if (e.Path == null && e.IsDir && e.RawName.Replace('\\', '/').Split('/').All(p => p.Length == 0 || p == ".")) continue;
                 if (e.Path == null) { r.Failed.Add(e.RawName + " — 풀 곳 밖을 가리키는 이름이라 풀지 않았어요."); continue; }
                 if (!Selected(w.O.Selection, e.Path)) continue;
                 if (e.IsLink) { r.Warnings.Add("바로 가기(링크) 항목은 풀지 않았어요: " + e.Path); continue; }

@@ -33,6 +33,7 @@ namespace GaltaLia
         [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)] public static extern int archive_read_free(IntPtr a);
         [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)] public static extern int archive_filter_count(IntPtr a);
         [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr archive_format_name(IntPtr a);
+        [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)] public static extern int archive_format(IntPtr a);
         [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr archive_error_string(IntPtr a);
 
         [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr archive_write_new();
@@ -165,6 +166,8 @@ namespace GaltaLia
             int r = LibArchive.archive_read_next_header(_a, out e);
             if (r == LibArchive.Eof) return null;
             if (r < LibArchive.Warn) { _fatal = r == LibArchive.Fatal; Throw(_entries == 0 ? "압축 파일이 아니거나 읽을 수 없는 형식이에요" : "압축 목록을 읽지 못했어요"); }
+            // mtree takes any text file for a list of files; here it would make an archive of every note.
+            if (_entries == 0 && (LibArchive.archive_format(_a) & 0xFF0000) == 0x80000) throw new InvalidDataException("압축 파일이 아니거나 읽을 수 없는 형식이에요");
             if (_entries++ == 0) _engine = "libarchive(" + Encoding.UTF8.GetString(LibArchive.Bytes(LibArchive.archive_format_name(_a)) ?? new byte[0]) + ")";
             uint type = (uint)LibArchive.archive_entry_filetype(e) & LibArchive.IfMask;
             _cur = new ArchiveEntry
