@@ -117,6 +117,15 @@ namespace GaltaLia
             Stream fs = Reopen(full, vols);
             try
             {
+                // The own engines take what libarchive cannot: an encrypted or PPMd 7z and an encrypted RAR 4, or
+                // whatever --own-7z / --own-rar hands them. --lib keeps everything with libarchive.
+                if (!o.ForceLibArchive)
+                {
+                    if (SevenZip.IsSevenZ(fs) && (o.Own7z || SevenZip.NeedsOwnEngine(fs))) return new SzReader(fs, password);
+                    fs.Position = 0;
+                    if (Rar4Reader.IsRar4(fs) && (o.OwnRar || Rar4Reader.NeedsOwnEngine(fs))) return new Rar4Reader(fs, password);
+                    fs.Position = 0;
+                }
                 string name = ArchiveName(full);
                 // --no-tar: only the compression comes off, x.tar.gz → x.tar.
                 if (o.NoTar && CompressedTar.IsMatch(name)) return new LibReader(fs, true, password, null, RawName(name));
@@ -127,7 +136,7 @@ namespace GaltaLia
                     lib.Peek();
                     return lib;
                 }
-                catch (InvalidDataException)
+                catch (InvalidDataException notArchive)
                 {
                     // Not an archive libarchive knows: maybe one compressed file (a.txt.gz). Read as is
                     // through no filter at all, it is no archive either.
@@ -138,7 +147,7 @@ namespace GaltaLia
                     catch (InvalidDataException) { }
                     if (raw != null && raw.FilterCount > 1) return raw;
                     if (raw != null) raw.Dispose();
-                    throw new InvalidDataException("압축 파일이 아니거나 모르는 형식이에요: " + Path.GetFileName(full));
+                    throw notArchive;
                 }
             }
             catch (Exception) { fs.Dispose(); throw; }
@@ -347,7 +356,7 @@ namespace GaltaLia
                 r.Bytes += got;
                 w.P.Files = r.Files;
             }
-            catch (Exception ex) when (ex is InvalidDataException || ex is UnsupportedArchiveException || ex is IOException || ex is UnauthorizedAccessException)
+            catch (Exception ex) when (ex is InvalidDataException || ex is IOException || ex is UnauthorizedAccessException)
             {
                 r.Failed.Add(e.Path + " — " + ex.Message);
             }

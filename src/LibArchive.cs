@@ -142,7 +142,7 @@ namespace GaltaLia
                 LibArchive.archive_read_set_skip_callback(_a, SkipFn);
             }
             LibArchive.archive_read_set_callback_data(_a, GCHandle.ToIntPtr(_self));
-            if (LibArchive.archive_read_open1(_a) != LibArchive.Ok) Throw("압축 파일을 열 수 없어요");
+            if (LibArchive.archive_read_open1(_a) != LibArchive.Ok) Throw("압축 파일이 아니거나 읽을 수 없는 형식이에요");
         }
 
         public string Engine { get { return _engine; } }

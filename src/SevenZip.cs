@@ -68,7 +68,7 @@ namespace GaltaLia
             return b[0] == '7' && b[1] == 'z' && b[2] == 0xBC && b[3] == 0xAF && b[4] == 0x27 && b[5] == 0x1C;
         }
 
-        /// <summary>자체 풀기 엔진이 있어야 하나(암호화되었거나 PPMd 코더를 쓰는 경우).
+        /// <summary>자체 풀기 엔진이 있어야 하나(암호화되었거나 PPMd·ARM64 코더를 쓰는 경우).
         /// 손상 등으로 열리지 않으면 false.</summary>
         public static bool NeedsOwnEngine(Stream fs)
         {
@@ -76,9 +76,10 @@ namespace GaltaLia
             {
                 if (!IsSevenZ(fs)) return false;
                 var m = SevenZip.Open(fs, null, true);
-                // An encrypted archive or a PPMd coder anywhere needs the own engine. An encrypted
-                // list without a password raises WrongPasswordException, which also answers true.
-                return m.Encrypted || m.Folders.Any(f => f.Coders.Any(c => c.Id == SevenZip.IdPpmd));
+                // An encrypted archive or a PPMd or ARM64 coder anywhere needs the own engine (libarchive
+                // before 3.7 knows no ARM64). An encrypted list without a password raises
+                // WrongPasswordException, which also answers true.
+                return m.Encrypted || m.Folders.Any(f => f.Coders.Any(c => c.Id == SevenZip.IdPpmd || c.Id == SevenZip.IdArm64));
             }
             catch (WrongPasswordException) { return true; }
             catch (Exception) { return false; } // 손상 등
