@@ -8,7 +8,7 @@ namespace GaltaLia
     /// are bytes a filter needs around the data: the 13-byte .lzma header before raw LZMA, or the xz
     /// container around a bare LZMA2 block (SevenZip.XzWrap).
     /// </summary>
-    internal sealed class LibFilterStream : Stream
+    internal sealed class LibFilterStream : ReadOnlyStream
     {
         readonly LibReader _r;
 
@@ -29,15 +29,5 @@ namespace GaltaLia
             if (disposing) _r.Dispose();
             base.Dispose(disposing);
         }
-
-        public override bool CanRead { get { return true; } }
-        public override bool CanSeek { get { return false; } }
-        public override bool CanWrite { get { return false; } }
-        public override long Length { get { throw new NotSupportedException(); } }
-        public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
-        public override void Flush() { }
-        public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
-        public override void SetLength(long value) { throw new NotSupportedException(); }
-        public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
     }
 }

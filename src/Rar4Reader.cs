@@ -532,7 +532,7 @@ namespace GaltaLia
 
         /// <summary>A file's packed bytes [pos, pos + length) of the archive, decrypted when a decryptor is given.
         /// Encrypted data is padded to whole 16-byte blocks; only whole blocks are decrypted.</summary>
-        sealed class PackedStream : Stream
+        sealed class PackedStream : ReadOnlyStream
         {
             readonly Stream _src;
             readonly ICryptoTransform _dec;
@@ -583,16 +583,6 @@ namespace GaltaLia
                 _count -= take;
                 return take;
             }
-
-            public override bool CanRead { get { return true; } }
-            public override bool CanSeek { get { return false; } }
-            public override bool CanWrite { get { return false; } }
-            public override long Length { get { throw new NotSupportedException(); } }
-            public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
-            public override void Flush() { }
-            public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
-            public override void SetLength(long value) { throw new NotSupportedException(); }
-            public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
         }
 
         // ---------------------------------------------------------------- little helpers

@@ -8,7 +8,7 @@ namespace GaltaLia
     /// be read in turns (BCJ2 reads four of them), so each read seeks the base stream to this
     /// window's own place first. Disposing the window leaves the base stream open.
     /// </summary>
-    public sealed class SubStream : Stream
+    public sealed class SubStream : ReadOnlyStream
     {
         readonly Stream _base;
         readonly long _start, _len;
@@ -20,10 +20,7 @@ namespace GaltaLia
             _start = pos;
             _len = len;
         }
-
-        public override bool CanRead => true;
         public override bool CanSeek => true;
-        public override bool CanWrite => false;
         public override long Length => _len;
 
         public override long Position
@@ -53,9 +50,5 @@ namespace GaltaLia
             Position = p;
             return _pos;
         }
-
-        public override void Flush() { }
-        public override void SetLength(long value) { throw new NotSupportedException(); }
-        public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
     }
 }

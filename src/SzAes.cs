@@ -10,7 +10,7 @@ namespace GaltaLia
     /// password by many rounds of SHA-256. The packed data is a whole number of 16-byte blocks,
     /// and the bytes past the unpacked size are filler that SzExact cuts off.
     /// </summary>
-    public sealed class SzAes : Stream
+    public sealed class SzAes : ReadOnlyStream
     {
         const int MaxCyclesPower = 24;
 
@@ -157,15 +157,5 @@ namespace GaltaLia
             }
             base.Dispose(disposing);
         }
-
-        public override bool CanRead => true;
-        public override bool CanSeek => false;
-        public override bool CanWrite => false;
-        public override long Length { get { throw new NotSupportedException(); } }
-        public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
-        public override void Flush() { }
-        public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
-        public override void SetLength(long value) { throw new NotSupportedException(); }
-        public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
     }
 }

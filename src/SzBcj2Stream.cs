@@ -11,7 +11,7 @@ namespace GaltaLia
     /// the relative operand is the target minus the position after the operand. Input order is
     /// main, call, jump, range coder.
     /// </summary>
-    public sealed class SzBcj2Stream : Stream
+    public sealed class SzBcj2Stream : ReadOnlyStream
     {
         readonly Input _main, _call, _jump, _rc;
         readonly long _outSize;
@@ -150,15 +150,7 @@ namespace GaltaLia
                 return _buf[_pos++];
             }
         }
-
-        public override bool CanRead => true;
-        public override bool CanSeek => false;
-        public override bool CanWrite => false;
         public override long Length => _outSize;
         public override long Position { get { return _outPos; } set { throw new NotSupportedException(); } }
-        public override void Flush() { }
-        public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
-        public override void SetLength(long value) { throw new NotSupportedException(); }
-        public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
     }
 }

@@ -8,7 +8,7 @@ namespace GaltaLia
     /// stream that ends sooner means damaged or cut data. For example a coder declared to
     /// unpack 1000 bytes that yields only 900 throws at byte 900.
     /// </summary>
-    public sealed class SzExact : Stream
+    public sealed class SzExact : ReadOnlyStream
     {
         readonly Stream _inner;
         readonly long _size;
@@ -20,9 +20,6 @@ namespace GaltaLia
             _size = size;
         }
 
-        public override bool CanRead => true;
-        public override bool CanSeek => false;
-        public override bool CanWrite => false;
         public override long Length => _size;
 
         public override long Position
@@ -47,10 +44,5 @@ namespace GaltaLia
             if (disposing) _inner.Dispose();
             base.Dispose(disposing);
         }
-
-        public override void Flush() { }
-        public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
-        public override void SetLength(long value) { throw new NotSupportedException(); }
-        public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
     }
 }

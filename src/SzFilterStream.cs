@@ -9,7 +9,7 @@ namespace GaltaLia
     /// bytes are kept and offered again with the next data, and at the end of input they pass
     /// through as they are, just as the packer left them.
     /// </summary>
-    public sealed class SzFilterStream : Stream
+    public sealed class SzFilterStream : ReadOnlyStream
     {
         readonly Stream _inner;
         readonly SzFilter _filter;
@@ -48,16 +48,6 @@ namespace GaltaLia
             if (disposing) _inner.Dispose();
             base.Dispose(disposing);
         }
-
-        public override bool CanRead => true;
-        public override bool CanSeek => false;
-        public override bool CanWrite => false;
-        public override long Length { get { throw new NotSupportedException(); } }
-        public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
-        public override void Flush() { }
-        public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
-        public override void SetLength(long value) { throw new NotSupportedException(); }
-        public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
     }
 
     /// <summary>A 7z filter in the decode direction. It keeps its own state between calls.</summary>

@@ -7,7 +7,7 @@ namespace GaltaLia
     /// 7z PPMd (coder 030401). props: the model order (1 byte) then the memory size (UInt32,
     /// little endian). For example 06 00 00 00 01 means order 6 with 16 MB.
     /// </summary>
-    public sealed class SzPpmdStream : Stream
+    public sealed class SzPpmdStream : ReadOnlyStream
     {
         readonly Stream _packed;
         readonly long _outSize;
@@ -98,15 +98,7 @@ namespace GaltaLia
             }
             base.Dispose(disposing);
         }
-
-        public override bool CanRead => true;
-        public override bool CanSeek => false;
-        public override bool CanWrite => false;
         public override long Length => _outSize;
         public override long Position { get { return _outPos; } set { throw new NotSupportedException(); } }
-        public override void Flush() { }
-        public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
-        public override void SetLength(long value) { throw new NotSupportedException(); }
-        public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
     }
 }

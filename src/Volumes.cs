@@ -38,17 +38,14 @@ namespace GaltaLia
 
     /// <summary>Streams read one after another as one: the pieces of a split archive, or a packed stream
     /// with the bytes a decoder wants before and after it. Seeking works when every part can seek.</summary>
-    internal sealed class ConcatStream : Stream
+    internal sealed class ConcatStream : ReadOnlyStream
     {
         readonly Stream[] _parts;
         int _cur;
         long _pos;
 
         public ConcatStream(params Stream[] parts) { _parts = parts; }
-
-        public override bool CanRead { get { return true; } }
         public override bool CanSeek { get { return Array.TrueForAll(_parts, p => p.CanSeek); } }
-        public override bool CanWrite { get { return false; } }
         public override long Length { get { long n = 0; foreach (var p in _parts) n += p.Length; return n; } }
         public override long Position { get { return _pos; } set { Seek(value, SeekOrigin.Begin); } }
 
@@ -81,9 +78,5 @@ namespace GaltaLia
             if (disposing) foreach (var p in _parts) p.Dispose();
             base.Dispose(disposing);
         }
-
-        public override void Flush() { }
-        public override void SetLength(long value) { throw new NotSupportedException(); }
-        public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
     }
 }
