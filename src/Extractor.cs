@@ -53,7 +53,11 @@ namespace GaltaLia
             catch (OperationCanceledException)
             {
                 // A folder this run made for itself goes again, with whatever it holds so far.
-                if (w.Made != null) try { Directory.Delete(PathGuard.ForceLong(w.Made), true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+                if (w.Made != null && Directory.Exists(PathGuard.ForceLong(w.Made)))
+                {
+                    o.UsedStaging = true;
+                    try { Directory.Delete(PathGuard.ForceLong(w.Made), true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+                }
                 throw;
             }
             foreach (var d in w.DirTimes) try { Directory.SetLastWriteTimeUtc(PathGuard.ForceLong(d.Key), d.Value); } catch (IOException) { } catch (UnauthorizedAccessException) { }
@@ -235,7 +239,6 @@ namespace GaltaLia
             {
                 Directory.CreateDirectory(PathGuard.ForceLong(folder));
                 w.Made = folder;
-                o.UsedStaging = true;
             }
         }
 

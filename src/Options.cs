@@ -19,7 +19,7 @@ namespace GaltaLia
         public HashSet<string> Selection;
         /// <summary>"CP949", "UTF-8", or null to tell from the bytes.</summary>
         public string NameCharset;
-        /// <summary>Set by the run when it made a new folder of its own, which a cancellation removes again.</summary>
+        /// <summary>Set when a cancelled run removed the new folder it had made for itself.</summary>
         public bool UsedStaging;
     }
 

@@ -213,6 +213,19 @@ namespace GaltaLia.Tests
         }
 
         [Fact]
+        public void CancellingRemovesTheFolderTheRunMade()
+        {
+            string src = Tree("top");
+            Assert.Equal(0, Run("c", "zip", src));
+            var o = new ExtractOptions { Mode = ExtractMode.Folder, DestRoot = P("d") };
+            var cts = new System.Threading.CancellationTokenSource();
+            cts.Cancel();
+            Assert.Throws<System.OperationCanceledException>(() => Extractor.Run(P("top.zip"), o, null, null, cts.Token));
+            Assert.True(o.UsedStaging);
+            Assert.False(Directory.Exists(P("d", "top")));
+        }
+
+        [Fact]
         public void UnreadableSourceSkipsOrStops()
         {
             string src = Tree("top");
