@@ -1,4 +1,5 @@
 using System;
+using System.Windows.Forms;
 
 namespace GaltaLia
 {
@@ -7,6 +8,13 @@ namespace GaltaLia
         [STAThread]
         static int Main(string[] args)
         {
+            // No arguments: the main window. Everything else (x, t, l, c …) is the console program.
+            if (args.Length == 0)
+            {
+                Application.EnableVisualStyles();
+                Application.Run(new MainForm());
+                return 0;
+            }
             return Cli.Run(args);
         }
     }
