@@ -95,13 +95,20 @@ namespace GaltaLia
             {
                 for (ArchiveEntry e; (e = rd.Next()) != null;)
                 {
-                    ct.ThrowIfCancellationRequested();
+                    Stop(ct);
                     e.Path = PathGuard.ToSafeRelative(e.RawName);
                     list.Add(e);
                 }
                 r.Engine = rd.Engine;
             }
             return list;
+        }
+
+        /// <summary>A stop asked for while running. The exception carries no token, so a task that ran this ends
+        /// Faulted, not Canceled: ProgressForm words a stop in the middle apart from one before the start.</summary>
+        static void Stop(CancellationToken ct)
+        {
+            if (ct.IsCancellationRequested) throw new OperationCanceledException("그만뒀어요.");
         }
 
         /// <summary>In words, what a test run of this engine looked at.</summary>
@@ -260,7 +267,7 @@ namespace GaltaLia
             int idx = -1;
             for (;;)
             {
-                w.Ct.ThrowIfCancellationRequested();
+                Stop(w.Ct);
                 ArchiveEntry e;
                 try { e = rd.Next(); }
                 catch (InvalidDataException ex)
@@ -337,7 +344,7 @@ namespace GaltaLia
                 {
                     for (int n; (n = rd.Read(buf, 0, buf.Length)) > 0;)
                     {
-                        w.Ct.ThrowIfCancellationRequested();
+                        Stop(w.Ct);
                         if (outS != null) outS.Write(buf, 0, n);
                         got += n;
                         w.P.Done = rd.Position;

@@ -210,7 +210,7 @@ namespace GaltaLia.Tests
                     Click(pf, "그만두기");
                     Find<TextBox>(f).Text = "pw";
                     Click(f, "확인");
-                }, f => { Assert.Contains("big.zip: 그만뒀어요", TextOf(f)); f.Close(); });
+                }, f => { Assert.Contains("big.zip: 그만뒀어요. 새로 만들던 폴더는 깨끗이 정리했어요.", TextOf(f)); f.Close(); });
             });
             Assert.False(Directory.Exists(P("big")));
         }
