@@ -92,7 +92,8 @@ namespace GaltaLia
 
             _timer = new Timer { Interval = 120 };
             _timer.Tick += (s, e) => Tick();
-            Shown += (s, e) => Next();
+            // The sample window (--shots) has nothing queued and stays as it is until closed.
+            Shown += (s, e) => { if (!SimHook.ShotsMode) { Next(); } };
             // While an archive is running (_cts not null), closing only cancels and keeps the
             // window open. Finished later clears _cts and reaches Done, which closes it for real.
             FormClosing += (s, e) => { if (_cts != null) { StopAll(); e.Cancel = true; } };

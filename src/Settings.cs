@@ -24,6 +24,8 @@ namespace GaltaLia
         public static bool OpenFolder { get { return Flag("OpenFolder", true); } set { Write("OpenFolder", value ? 1 : 0); } }
         public static bool Zone { get { return Flag("Zone", true); } set { Write("Zone", value ? 1 : 0); } }
         public static bool TrashOriginal { get { return Flag("TrashOriginal", false); } set { Write("TrashOriginal", value ? 1 : 0); } }
+        /// <summary>Whether the install question was answered once, either way.</summary>
+        public static bool InstallAsked { get { return Flag("InstallAsked", false); } set { Write("InstallAsked", value ? 1 : 0); } }
 
         /// <summary>
         /// A missing or unreadable value gives the default: 1 is on, any other number is off.

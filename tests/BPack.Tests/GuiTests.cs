@@ -315,5 +315,102 @@ namespace GaltaLia.Tests
             Assert.False(Directory.Exists(src));
             Assert.True(Directory.Exists(P("xdg", "Trash", "files", "top")));
         }
+
+        // ---- Explorer verbs, the pick window, the install question, the sample window (Program.Main) ----
+
+        static int Main(params string[] args) { return (int)typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args }); }
+
+        /// <summary>The command line the menu verb under key runs, split as Explorer would after putting path in for %1.</summary>
+        static string[] Verb(string key, string path)
+        {
+            using (var k = Registry.CurrentUser.OpenSubKey(@"Software\Classes\" + key + @"\command"))
+                return ((string)k.GetValue(null)).Replace("%1", path).Split('"').Where((part, i) => i % 2 == 1 || part.Trim().Length > 0).Select(x => x.Trim()).Skip(1).ToArray();
+        }
+
+        [Fact]
+        public void RegisteredVerbsDoTheirJobs()
+        {
+            string src = Tree("top");
+            ShellRegistry.Register(Application.ExecutablePath);
+            OnUi(() => Modal(null, () => Main(Verb(@"Directory\shell\BPack.Pack", src)), f =>
+            {
+                Assert.Equal(new[] { src }, ((CreateForm)f).Sources);
+                Click(f, "압축하기");
+            }));
+            Directory.Delete(src, true);
+            OnUi(() => Modal(null, () => Main(Verb(@"SystemFileAssociations\.zip\shell\BPack.Extract", P("top.zip")))));
+            Assert.Equal("가나다 abc", File.ReadAllText(P("top", "a.txt")));
+        }
+
+        [Fact]
+        public void PickTakesOnlyTheTickedItemsRelistsAndTests()
+        {
+            using (var z = new System.IO.Compression.ZipArchive(File.Create(P("k.zip")), System.IO.Compression.ZipArchiveMode.Create, false, System.Text.Encoding.GetEncoding(949)))
+                foreach (string n in new[] { "사진/", "사진/여름.txt", "문서/보고서.txt", "메모.txt", "기타.txt" })
+                    using (var w = new StreamWriter(z.CreateEntry(n).Open())) w.Write(n);
+            Settings.DropMode = ExtractMode.Here;
+            OnUi(() =>
+            {
+                Modal(null, () => Main("--pick", P("k.zip")), f =>
+                {
+                    var list = Find<ListView>(f);
+                    var names = list.Items.Cast<ListViewItem>().Select(i => i.Text).ToList();
+                    Assert.Contains("메모.txt", names);
+                    Find<ComboBox>(f).SelectedIndex = 2;    // UTF-8: the CP949 names no longer read
+                    Assert.DoesNotContain("메모.txt", list.Items.Cast<ListViewItem>().Select(i => i.Text));
+                    Find<ComboBox>(f).SelectedIndex = 1;
+                    foreach (ListViewItem it in list.Items) it.Checked = it.Text == "사진\\" || it.Text == "메모.txt";
+                    Click(f, "풀기");
+                });
+                Modal(null, () => Main("--pick", P("k.zip")), f =>
+                {
+                    Find<CheckBox>(f, "확인").Checked = true;
+                    Click(f, "풀기");
+                }, f => { Assert.Contains("확인한 범위", TextOf(f)); f.Close(); });
+            });
+            Assert.Equal(new[] { "k.zip", "메모.txt", "사진/여름.txt" }, Hashes(Dir).Keys.OrderBy(k => k));
+        }
+
+        [Fact]
+        public void TheInstallQuestionComesOnceAndUninstallUndoesIt()
+        {
+            const string uninstall = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\GaltaLia.BPack";
+            bool asked = Settings.InstallAsked;
+            try
+            {
+                Main("--uninstall");
+                Settings.InstallAsked = false;
+                OnUi(() =>
+                {
+                    Modal(null, () => Main(), f => Click(f, "설치하기"), f => { Assert.IsType<MainForm>(f); f.Close(); });
+                    Assert.True(ShellRegistry.IsRegistered());
+                    using (var k = Registry.CurrentUser.OpenSubKey(uninstall)) Assert.Equal(AppInfo.DisplayName, k.GetValue("DisplayName"));
+                    Modal(null, () => Main(), f => { Assert.IsType<MainForm>(f); f.Close(); });
+                });
+                Main("--uninstall");
+                Assert.False(ShellRegistry.IsRegistered());
+                Assert.Null(Registry.CurrentUser.OpenSubKey(uninstall));
+                Settings.InstallAsked = false;
+                OnUi(() =>
+                {
+                    Modal(null, () => Main(), f => Click(f, "설치하지 않고 쓰기"), f => { Assert.IsType<MainForm>(f); f.Close(); });
+                    Modal(null, () => Main(), f => { Assert.IsType<MainForm>(f); f.Close(); });
+                });
+                Assert.False(ShellRegistry.IsRegistered());
+            }
+            finally { Settings.InstallAsked = asked; }
+        }
+
+        [Fact]
+        public void ShotsShowsTheSampleWindowUntilClosed()
+        {
+            OnUi(() => Modal(null, () => Main("--shots"), f =>
+            {
+                Assert.Contains("가족 사진 2024.zip", TextOf(f));
+                Assert.True(f.Visible);
+                f.Close();
+            }));
+            SimHook.ShotsMode = false;
+        }
     }
 }
