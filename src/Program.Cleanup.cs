@@ -193,7 +193,10 @@ namespace GaltaLia
                     bool first;
                     var mx = new System.Threading.Mutex(true, @"Local\" + tag, out first);
                     // The mutex is held until gathering ends, so only one process leads at a time.
-                    if (first) { try { return Lead(tag, mine, quietMs); } finally { try { mx.ReleaseMutex(); } catch (ApplicationException) { } mx.Dispose(); } }
+                    // A pipe name already taken means another process leads after all (Mono shares no
+                    // named mutex between processes and says so with a SocketException), so this one
+                    // hands its paths over below.
+                    if (first) { try { return Lead(tag, mine, quietMs); } catch (Exception ex) when (ex is IOException || ex is System.Net.Sockets.SocketException) { } finally { try { mx.ReleaseMutex(); } catch (ApplicationException) { } mx.Dispose(); } }
                     mx.Dispose();
                     if (Send(tag, mine)) return null;
                 }

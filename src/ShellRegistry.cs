@@ -59,9 +59,6 @@ namespace GaltaLia
                 using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Classes + v[0]))
                 {
                     k.SetValue(null, v[1]);
-                    // Explorer starts one process per selected item with no limit on how many
-                    // are selected; without this it hides the verb past 15 items.
-                    k.SetValue("MultiSelectModel", "Player");
                     using (RegistryKey c = k.CreateSubKey("command"))
                     {
                         c.SetValue(null, "\"" + exe + "\" " + v[2] + " \"%1\"");
