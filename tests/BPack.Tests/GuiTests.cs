@@ -343,6 +343,21 @@ namespace GaltaLia.Tests
         }
 
         [Fact]
+        public void TwoArchivesStartedTogetherAreBothUnpacked()
+        {
+            Write("s/1.txt", "1"); Write("s/2.txt", "2");
+            Assert.Equal(0, Run("c", "zip", P("s", "1.txt"), "-o:" + P("a.zip")));
+            Assert.Equal(0, Run("c", "zip", P("s", "2.txt"), "-o:" + P("b.zip")));
+            Settings.DropMode = ExtractMode.Smart;
+            string exe = typeof(Program).Assembly.Location;
+            // As Explorer does it: one process per selected item, started together.
+            var ps = new[] { "a.zip", "b.zip" }.Select(n => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + exe + "\" --extract \"" + P(n) + "\"") { UseShellExecute = false })).ToList();
+            foreach (var p in ps) if (!p.WaitForExit(60000)) p.Kill();
+            Assert.Equal("1", File.ReadAllText(P("1.txt")));
+            Assert.Equal("2", File.ReadAllText(P("2.txt")));
+        }
+
+        [Fact]
         public void PickTakesOnlyTheTickedItemsRelistsAndTests()
         {
             using (var z = new System.IO.Compression.ZipArchive(File.Create(P("k.zip")), System.IO.Compression.ZipArchiveMode.Create, false, System.Text.Encoding.GetEncoding(949)))
