@@ -18,8 +18,7 @@ namespace GaltaLia
         public static ExtractResult Run(string path, ExtractOptions o, IExtractUi ui, ExtractProgress prog, CancellationToken ct)
         {
             string full = Path.GetFullPath(path);
-            var vols = Volumes.Numbered(full);
-            if (vols == null && !File.Exists(PathGuard.ForceLong(full))) throw new FileNotFoundException("압축 파일을 찾을 수 없어요: " + path);
+            var vols = Pieces(full, path);
             if (prog == null) prog = new ExtractProgress();
             prog.Total = vols != null ? vols.Sum(v => v.Length) : new FileInfo(PathGuard.ForceLong(full)).Length;
             var r = new ExtractResult();
@@ -42,12 +41,7 @@ namespace GaltaLia
                         using (var rd = Open(full, o, w.Password, vols)) Go(w, rd);
                         break;
                     }
-                    catch (WrongPasswordException)
-                    {
-                        bool wrong = w.Password != null;
-                        w.Password = ui == null ? null : ui.AskPassword(full, wrong);
-                        if (w.Password == null) throw new OperationCanceledException(wrong ? "암호가 맞지 않아 그만뒀어요." : "암호가 필요한데 받지 못해 그만뒀어요.");
-                    }
+                    catch (WrongPasswordException) { w.Password = AskAgain(ui, full, w.Password); }
                 }
             }
             catch (OperationCanceledException)
@@ -68,8 +62,7 @@ namespace GaltaLia
         public static ExtractResult List(string path, string password, string charset, IExtractUi ui, CancellationToken ct, out List<ArchiveEntry> entries)
         {
             string full = Path.GetFullPath(path);
-            var vols = Volumes.Numbered(full);
-            if (vols == null && !File.Exists(PathGuard.ForceLong(full))) throw new FileNotFoundException("압축 파일을 찾을 수 없어요: " + path);
+            var vols = Pieces(full, path);
             var o = new ExtractOptions { NameCharset = charset };
             for (;;)
             {
@@ -79,12 +72,7 @@ namespace GaltaLia
                     entries = ListAll(full, o, password, vols, r, ct);
                     return r;
                 }
-                catch (WrongPasswordException)
-                {
-                    bool wrong = password != null;
-                    password = ui == null ? null : ui.AskPassword(full, wrong);
-                    if (password == null) throw new OperationCanceledException(wrong ? "암호가 맞지 않아 그만뒀어요." : "암호가 필요한데 받지 못해 그만뒀어요.");
-                }
+                catch (WrongPasswordException) { password = AskAgain(ui, full, password); }
             }
         }
 
@@ -102,6 +90,23 @@ namespace GaltaLia
                 r.Engine = rd.Engine;
             }
             return list;
+        }
+
+        /// <summary>The pieces of a split archive, or null for a single file; neither there ends here.</summary>
+        static List<Volume> Pieces(string full, string path)
+        {
+            var vols = Volumes.Numbered(full);
+            if (vols == null && !File.Exists(PathGuard.ForceLong(full))) throw new FileNotFoundException("압축 파일을 찾을 수 없어요: " + path);
+            return vols;
+        }
+
+        /// <summary>The question again after a missing or wrong password. No answer ends the run as a
+        /// cancellation that speaks of the password (Cli's exit 4).</summary>
+        static string AskAgain(IExtractUi ui, string full, string tried)
+        {
+            string pw = ui == null ? null : ui.AskPassword(full, tried != null);
+            if (pw == null) throw new OperationCanceledException(tried != null ? "암호가 맞지 않아 그만뒀어요." : "암호가 필요한데 받지 못해 그만뒀어요.");
+            return pw;
         }
 
         /// <summary>A stop asked for while running. The exception carries no token, so a task that ran this ends
