@@ -123,12 +123,18 @@ namespace GaltaLia.Tests
             });
         }
 
-        [Fact]
-        public void DroppedArchivesUnpackInTurnAndAFolderOpensTheCreateWindow()
+        /// <summary>a.zip holding 1.txt ("1") and b.zip holding 2.txt ("2").</summary>
+        void TwoZips()
         {
             Write("s/1.txt", "1"); Write("s/2.txt", "2");
             Assert.Equal(0, Run("c", "zip", P("s", "1.txt"), "-o:" + P("a.zip")));
             Assert.Equal(0, Run("c", "zip", P("s", "2.txt"), "-o:" + P("b.zip")));
+        }
+
+        [Fact]
+        public void DroppedArchivesUnpackInTurnAndAFolderOpensTheCreateWindow()
+        {
+            TwoZips();
             Settings.DropMode = ExtractMode.Folder;
             OnUi(() =>
             {
@@ -345,9 +351,7 @@ namespace GaltaLia.Tests
         [Fact]
         public void TwoArchivesStartedTogetherAreBothUnpacked()
         {
-            Write("s/1.txt", "1"); Write("s/2.txt", "2");
-            Assert.Equal(0, Run("c", "zip", P("s", "1.txt"), "-o:" + P("a.zip")));
-            Assert.Equal(0, Run("c", "zip", P("s", "2.txt"), "-o:" + P("b.zip")));
+            TwoZips();
             Settings.DropMode = ExtractMode.Smart;
             string exe = typeof(Program).Assembly.Location;
             // As Explorer does it: one process per selected item, started together.
