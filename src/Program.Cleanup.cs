@@ -193,10 +193,11 @@ namespace GaltaLia
                     bool first;
                     var mx = new System.Threading.Mutex(true, @"Local\" + tag, out first);
                     // The mutex is held until gathering ends, so only one process leads at a time.
-                    // A pipe name already taken means another process leads after all (Mono shares no
-                    // named mutex between processes and says so with a SocketException), so this one
-                    // hands its paths over below.
-                    if (first) { try { return Lead(tag, mine, quietMs); } catch (Exception ex) when (ex is IOException || ex is System.Net.Sockets.SocketException) { } finally { try { mx.ReleaseMutex(); } catch (ApplicationException) { } mx.Dispose(); } }
+                    // Mono shares no named mutex between processes, so a lock on one file in the temp
+                    // folder, which every process sees, settles who leads.
+                    FileStream lk = null;
+                    if (first) try { lk = new FileStream(Path.Combine(Path.GetTempPath(), tag + ".lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite); lk.Lock(0, 1); } catch (IOException) { lk?.Dispose(); first = false; }
+                    if (first) { try { return Lead(tag, mine, quietMs); } finally { lk.Dispose(); try { mx.ReleaseMutex(); } catch (ApplicationException) { } mx.Dispose(); } }
                     mx.Dispose();
                     if (Send(tag, mine)) return null;
                 }
@@ -211,17 +212,19 @@ namespace GaltaLia
             // becomes quietMs, so the run ends after a quiet spell or at the ten-second deadline,
             // which is checked only between connections.
             int wait = FirstWaitMs;
+            var next = Listen(tag);
             while (DateTime.UtcNow < deadline)
             {
-                // A new server instance is made for each connection, once the previous one has
-                // been read.
-                using (var server = new System.IO.Pipes.NamedPipeServerStream(tag,
-                    System.IO.Pipes.PipeDirection.In, 4, System.IO.Pipes.PipeTransmissionMode.Byte, System.IO.Pipes.PipeOptions.Asynchronous))
+                // A new server instance is made for each connection, before the previous one is
+                // closed: under Mono all instances share one socket, and a client that connected
+                // meanwhile would be dropped with it.
+                using (var server = next)
                 {
                     var accept = server.BeginWaitForConnection(null, null);
                     if (!accept.AsyncWaitHandle.WaitOne(wait)) return all;
                     wait = quietMs;
                     server.EndWaitForConnection(accept);
+                    next = Listen(tag);
                     var got = new List<string>();
                     var read = new System.Threading.Thread(() => {
                         try
@@ -246,7 +249,13 @@ namespace GaltaLia
                     lock (got) { all.AddRange(got); }
                 }
             }
+            next.Dispose();
             return all;
+        }
+
+        static System.IO.Pipes.NamedPipeServerStream Listen(string tag)
+        {
+            return new System.IO.Pipes.NamedPipeServerStream(tag, System.IO.Pipes.PipeDirection.In, 4, System.IO.Pipes.PipeTransmissionMode.Byte, System.IO.Pipes.PipeOptions.Asynchronous);
         }
 
         static bool Send(string tag, IList<string> paths)

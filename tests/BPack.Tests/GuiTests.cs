@@ -353,12 +353,21 @@ namespace GaltaLia.Tests
         {
             TwoZips();
             Settings.DropMode = ExtractMode.Smart;
-            string exe = typeof(Program).Assembly.Location;
+            Settings.OpenFolder = true;
+            string exe = typeof(Program).Assembly.Location, stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs"));
             // As Explorer does it: one process per selected item, started together.
-            var ps = new[] { "a.zip", "b.zip" }.Select(n => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + exe + "\" --extract \"" + P(n) + "\"") { UseShellExecute = false })).ToList();
+            var ps = new[] { "a.zip", "b.zip" }.Select(n =>
+            {
+                var si = new System.Diagnostics.ProcessStartInfo("mono", "\"" + exe + "\" --extract \"" + P(n) + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+                si.EnvironmentVariables["PATH"] = stubs + ":" + si.EnvironmentVariables["PATH"];
+                return System.Diagnostics.Process.Start(si);
+            }).ToList();
             foreach (var p in ps) if (!p.WaitForExit(60000)) p.Kill();
+            string said = string.Concat(ps.Select(p => p.StandardOutput.ReadToEnd()));
             Assert.Equal("1", File.ReadAllText(P("1.txt")));
             Assert.Equal("2", File.ReadAllText(P("2.txt")));
+            // One leader unpacks both in one window and shows the result once; two would each show theirs.
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(said, "explorer.exe:"));
         }
 
         [Fact]
