@@ -17,6 +17,9 @@ namespace GaltaLia
 
         const string Classes = @"Software\Classes\";
         const string ExtractVerb = "BPack.Extract", PickVerb = "BPack.Pick", PackVerb = "BPack.Pack";
+        /// <summary>Named under each extension's OpenWithProgids, so that Windows' default-apps page offers
+        /// this program for it; its open command unpacks as the first verb does.</summary>
+        const string ProgId = "BPack.Archive";
 
         /// <summary>
         /// Every verb key this program writes, with its menu text and its command's argument.
@@ -36,6 +39,7 @@ namespace GaltaLia
             }
             list.Add(new[] { "*\\shell\\" + PackVerb, "보따리로 압축하기…", "--pack" });
             list.Add(new[] { "Directory\\shell\\" + PackVerb, "보따리로 압축하기…", "--pack" });
+            list.Add(new[] { ProgId + "\\shell\\open", "보따리로 풀기", "--extract" });
             return list.ToArray();
         }
 
@@ -47,6 +51,13 @@ namespace GaltaLia
                 using (RegistryKey k = Registry.CurrentUser.OpenSubKey(Classes + v[0] + "\\command"))
                 {
                     if (k == null || !(k.GetValue(null) is string)) { return false; }
+                }
+            }
+            foreach (string x in Exts)
+            {
+                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(Classes + x + "\\OpenWithProgids"))
+                {
+                    if (k == null || k.GetValue(ProgId) == null) { return false; }
                 }
             }
             return true;
@@ -66,14 +77,24 @@ namespace GaltaLia
                     k.Flush();
                 }
             }
+            foreach (string x in Exts)
+            {
+                using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Classes + x + "\\OpenWithProgids")) { k.SetValue(ProgId, ""); }
+            }
         }
 
-        /// <summary>Removes only this program's verb keys; the extension keys stay for other programs.</summary>
+        /// <summary>Removes only this program's verb keys, its ProgID and that ProgID's name under the
+        /// extensions; the extension keys stay for other programs.</summary>
         public static void Unregister()
         {
             foreach (string[] v in Verbs())
             {
                 Registry.CurrentUser.DeleteSubKeyTree(Classes + v[0], false);
+            }
+            Registry.CurrentUser.DeleteSubKeyTree(Classes + ProgId, false);
+            foreach (string x in Exts)
+            {
+                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(Classes + x + "\\OpenWithProgids", true)) { k?.DeleteValue(ProgId, false); }
             }
         }
     }

@@ -346,6 +346,12 @@ namespace GaltaLia.Tests
             Directory.Delete(src, true);
             OnUi(() => Modal(null, () => Main(Verb(@"SystemFileAssociations\.zip\shell\BPack.Extract", P("top.zip")))));
             Assert.Equal("가나다 abc", File.ReadAllText(P("top", "a.txt")));
+            // A double-click on an archive, once the default-apps page has picked the ProgID that .zip offers.
+            Directory.Delete(src, true);
+            string progId;
+            using (var k = Registry.CurrentUser.OpenSubKey(@"Software\Classes\.zip\OpenWithProgids")) progId = k.GetValueNames().Single(n => n.StartsWith("BPack"));
+            OnUi(() => Modal(null, () => Main(Verb(progId + @"\shell\open", P("top.zip")))));
+            Assert.Equal("가나다 abc", File.ReadAllText(P("top", "a.txt")));
         }
 
         [Fact]
@@ -418,6 +424,8 @@ namespace GaltaLia.Tests
                 Main("--uninstall");
                 Assert.False(ShellRegistry.IsRegistered());
                 Assert.Null(Registry.CurrentUser.OpenSubKey(uninstall));
+                Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Classes\BPack.Archive"));
+                using (var k = Registry.CurrentUser.OpenSubKey(@"Software\Classes\.rar\OpenWithProgids")) Assert.DoesNotContain("BPack.Archive", k.GetValueNames());
                 Settings.InstallAsked = false;
                 OnUi(() =>
                 {
