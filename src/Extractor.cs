@@ -139,7 +139,7 @@ namespace GaltaLia
                 {
                     if (SevenZip.IsSevenZ(fs) && (o.Own7z || SevenZip.NeedsOwnEngine(fs))) return new SzReader(fs, password);
                     fs.Position = 0;
-                    if (Rar4Reader.IsRar4(fs) && (o.OwnRar || Rar4Reader.NeedsOwnEngine(fs))) return new Rar4Reader(fs, password);
+                    if (Rar4Reader.IsRar4(fs) && (o.OwnRar || Rar4Reader.NeedsOwnEngine(fs))) return new Rar4Reader(fs, password, o.NameCharset);
                     fs.Position = 0;
                 }
                 string name = ArchiveName(full);
@@ -201,7 +201,7 @@ namespace GaltaLia
 
         static string ReadZone(string full)
         {
-            try { return File.ReadAllText(full + ":Zone.Identifier"); }
+            try { return File.ReadAllText(PathGuard.ForceLong(full) + ":Zone.Identifier"); }
             catch (Exception) { return null; }
         }
 

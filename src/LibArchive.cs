@@ -9,7 +9,7 @@ namespace GaltaLia
     internal static class LibArchive
     {
         const string Dll = "archiveint.dll";
-        public const int Eof = 1, Ok = 0, Warn = -20, Failed = -25, Fatal = -30;
+        public const int Eof = 1, Ok = 0, Warn = -20, Fatal = -30;
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate IntPtr ReadCb(IntPtr a, IntPtr data, out IntPtr buffer);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate long SeekCb(IntPtr a, IntPtr data, long offset, int whence);

@@ -9,7 +9,7 @@ namespace GaltaLia
     /// <summary>
     /// Reads RAR 1.5–4.x archives (signature "Rar!\x1A\x07\x00"): block walk, names, stored data,
     /// RAR 2.9 compression through Rar29Unpack, and RAR 2.9 AES-128 encryption of data and headers.
-    /// The stream stays the caller's; Dispose only releases the unpacker.
+    /// Dispose releases the unpacker and the stream, which a probe only borrows.
     /// </summary>
     internal sealed class Rar4Reader : IEntryReader
     {
@@ -21,6 +21,7 @@ namespace GaltaLia
         readonly string _password;
         readonly bool _encHeaders, _solidArc, _headerQuirk, _probe;
         readonly Dictionary<string, byte[]> _keys = new Dictionary<string, byte[]>();
+        readonly Encoding _charset;
         Rar29Unpack _unpack;
         FileHead _cur;
         Stream _data;
@@ -47,7 +48,11 @@ namespace GaltaLia
             public long DataPos, NextPos;
         }
 
-        public Rar4Reader(Stream fs, string password) : this(fs, password, false) { }
+        /// <summary>charset: "CP949" or "UTF-8" for names that carry no Unicode form, null to tell from the bytes.</summary>
+        public Rar4Reader(Stream fs, string password, string charset) : this(fs, password, false)
+        {
+            if (charset != null) _charset = charset == "CP949" ? Encoding.GetEncoding(949) : Encoding.GetEncoding(charset);
+        }
 
         Rar4Reader(Stream fs, string password, bool probe)
         {
@@ -333,7 +338,7 @@ namespace GaltaLia
                 p = 40;
             }
             if (p + nameSize > size) throw Damaged();
-            string name = DecodeName(h, p, nameSize, (f.Flags & 0x200) != 0);
+            string name = DecodeName(h, p, nameSize, (f.Flags & 0x200) != 0, _charset);
             p += nameSize;
             if ((f.Flags & 0x400) != 0)
             {
@@ -402,7 +407,7 @@ namespace GaltaLia
         static readonly UTF8Encoding StrictUtf8 = new UTF8Encoding(false, true);
         static Encoding _oem;
 
-        static string DecodeName(byte[] h, int off, int len, bool unicode)
+        static string DecodeName(byte[] h, int off, int len, bool unicode, Encoding charset)
         {
             if (unicode)
             {
@@ -412,6 +417,7 @@ namespace GaltaLia
                 if (nul < 0) return Encoding.UTF8.GetString(h, off, len);
                 return DecodeRarUnicode(h, off, nul - off, nul + 1, off + len);
             }
+            if (charset != null) return charset.GetString(h, off, len);
             try { return StrictUtf8.GetString(h, off, len); }
             catch (ArgumentException) { }
             if (_oem == null)

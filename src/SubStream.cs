@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 
 namespace GaltaLia
@@ -23,15 +22,7 @@ namespace GaltaLia
         public override bool CanSeek => true;
         public override long Length => _len;
 
-        public override long Position
-        {
-            get { return _pos; }
-            set
-            {
-                if (value < 0) throw new ArgumentOutOfRangeException(nameof(value));
-                _pos = value;
-            }
-        }
+        public override long Position { get { return _pos; } set { _pos = value; } }
 
         public override int Read(byte[] buffer, int offset, int count)
         {

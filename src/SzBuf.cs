@@ -103,7 +103,6 @@ namespace GaltaLia
         {
             if (Left < 4) throw SevenZip.Bad();
             uint v = BitConverter.ToUInt32(_data, _pos);
-            if (!BitConverter.IsLittleEndian) v = Swap(v);
             _pos += 4;
             return v;
         }
@@ -113,11 +112,6 @@ namespace GaltaLia
             ulong lo = UInt32();
             ulong hi = UInt32();
             return lo | hi << 32;
-        }
-
-        static uint Swap(uint v)
-        {
-            return v >> 24 | (v >> 8 & 0xFF00) | (v << 8 & 0xFF0000) | v << 24;
         }
     }
 }

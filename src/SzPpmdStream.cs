@@ -60,7 +60,6 @@ namespace GaltaLia
 
         public override int Read(byte[] buffer, int offset, int count)
         {
-            if (_model == null) throw new ObjectDisposedException(GetType().Name);
             if (!_started)
             {
                 _started = true;

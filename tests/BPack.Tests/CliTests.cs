@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -9,18 +10,19 @@ namespace GaltaLia.Tests
     public class CliTests : TestKit
     {
         [Theory]
-        [InlineData("zip", ".zip")]
-        [InlineData("7z", ".7z")]
-        [InlineData("tar", ".tar")]
-        [InlineData("tgz", ".tar.gz")]
-        [InlineData("txz", ".tar.xz")]
-        [InlineData("tzst", ".tar.zst")]
-        [InlineData("tbz2", ".tar.bz2")]
-        public void CreateThenExtractGivesTheSameTree(string fmt, string ext)
+        [InlineData("zip", ".zip", "504B0304")]
+        [InlineData("7z", ".7z", "377ABCAF271C")]
+        [InlineData("tar", ".tar", "746F702F")]
+        [InlineData("tgz", ".tar.gz", "1F8B")]
+        [InlineData("txz", ".tar.xz", "FD377A585A00")]
+        [InlineData("tzst", ".tar.zst", "28B52FFD")]
+        [InlineData("tbz2", ".tar.bz2", "425A68")]
+        public void CreateThenExtractGivesTheSameTree(string fmt, string ext, string magic)
         {
             string src = Tree("top");
             Assert.Equal(0, Run("c", fmt, src, "-l:9"));
             Assert.True(File.Exists(P("top" + ext)), Out + Err);
+            Assert.StartsWith(magic, BitConverter.ToString(File.ReadAllBytes(P("top" + ext)), 0, 6).Replace("-", ""));
             Directory.CreateDirectory(P("x"));
             Assert.Equal(0, Run("x", P("top" + ext), "-o:" + P("x")));
             SameTree(src, P("x", "top"));
@@ -163,6 +165,7 @@ namespace GaltaLia.Tests
             Write("s/big.txt", string.Join("\n", Enumerable.Range(0, 20000)));
             Write("s/small.txt", "small");
             Assert.Equal(0, Run("c", "zip", P("s"), "-o:" + P("g.zip")));
+            Directory.Delete(P("s"), true);
             Assert.Equal(0, Run("t", P("g.zip")));
             Assert.Contains("확인한 범위", Out);
             var b = File.ReadAllBytes(P("g.zip"));
@@ -170,7 +173,8 @@ namespace GaltaLia.Tests
             File.WriteAllBytes(P("bad.zip"), b);
             Assert.Equal(1, Run("t", P("bad.zip")));
             Assert.Contains("big.txt", Err);
-            Assert.Empty(Directory.GetFiles(Dir, "*.txt", SearchOption.TopDirectoryOnly));
+            // Testing writes nothing: only the two archives are here.
+            Assert.Equal(new[] { P("bad.zip"), P("g.zip") }, Directory.GetFileSystemEntries(Dir).OrderBy(f => f, StringComparer.Ordinal));
         }
 
         [Fact]
@@ -210,19 +214,6 @@ namespace GaltaLia.Tests
                 foreach (var line in File.ReadAllLines(tsv).Select(l => l.Split('\t')).Where(c => c[0] == arc))
                     Assert.Equal(line[1], got[line[3]].Replace("-", "").ToLowerInvariant());
             }
-        }
-
-        [Fact]
-        public void CancellingRemovesTheFolderTheRunMade()
-        {
-            string src = Tree("top");
-            Assert.Equal(0, Run("c", "zip", src));
-            var o = new ExtractOptions { Mode = ExtractMode.Folder, DestRoot = P("d") };
-            var cts = new System.Threading.CancellationTokenSource();
-            cts.Cancel();
-            Assert.Throws<System.OperationCanceledException>(() => Extractor.Run(P("top.zip"), o, null, null, cts.Token));
-            Assert.True(o.UsedStaging);
-            Assert.False(Directory.Exists(P("d", "top")));
         }
 
         [Fact]

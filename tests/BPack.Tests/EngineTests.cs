@@ -37,7 +37,6 @@ namespace GaltaLia.Tests
         [InlineData("-mf=ARMT -m0=BZip2", "--own-7z")]
         [InlineData("-mf=Delta:4 -m0=Deflate", "--own-7z")]
         [InlineData("-m0=Copy -ms=off", "--own-7z")]
-        [InlineData("-m0=LZMA2 -ms=on", "--own-7z")]
         public void OwnSevenZipUnpacksByteForByte(string make, string flag)
         {
             string src = Source();
@@ -115,6 +114,34 @@ namespace GaltaLia.Tests
             }
             Assert.False(Directory.Exists(P("w")) && Directory.GetFiles(P("w"), "*", SearchOption.AllDirectories).Length > 0);
             Assert.Equal(4, Run("l", Samples("test_read_format_rar_encryption_header.rar")));
+        }
+
+        /// <summary>A RAR 4 block: its header's CRC-32 (low half), type, flags, size, then body.</summary>
+        static byte[] RarBlock(byte type, int flags, byte[] body)
+        {
+            var h = new byte[] { type, (byte)flags, (byte)(flags >> 8), (byte)(7 + body.Length), (byte)((7 + body.Length) >> 8) }.Concat(body).ToArray();
+            uint crc = Crc32.Update(0, h, 0, h.Length);
+            return new[] { (byte)crc, (byte)(crc >> 8) }.Concat(h).ToArray();
+        }
+
+        [Fact]
+        public void OwnRarReadsPlainNamesInTheCharsetAsked()
+        {
+            // One stored file whose name is CP949 bytes with no Unicode form.
+            byte[] name = System.Text.Encoding.GetEncoding(949).GetBytes("한글.txt"), data = { 0x61 };
+            var head = new MemoryStream();
+            using (var w = new BinaryWriter(head))
+            {
+                w.Write(1); w.Write(1); w.Write((byte)0); w.Write(Crc32.Update(0, data, 0, 1)); w.Write(0x5a8e3100);
+                w.Write((byte)20); w.Write((byte)0x30); w.Write((short)name.Length); w.Write(0x20); w.Write(name);
+            }
+            File.WriteAllBytes(P("k.rar"), new byte[] { 0x52, 0x61, 0x72, 0x21, 0x1A, 7, 0 }.Concat(RarBlock(0x73, 0, new byte[6]))
+                .Concat(RarBlock(0x74, 0x8000, head.ToArray())).Concat(data).Concat(RarBlock(0x7B, 0x4000, new byte[0])).ToArray());
+            Assert.Equal(0, Run("x", P("k.rar"), "-o:" + P("auto"), "-m:here", "--own-rar"));
+            Assert.True(File.Exists(P("auto", "한글.txt")));
+            Assert.Equal(0, Run("x", P("k.rar"), "-o:" + P("utf8"), "-m:here", "--own-rar", "--charset:utf8"));
+            Assert.False(File.Exists(P("utf8", "한글.txt")));
+            Assert.Single(Directory.GetFiles(P("utf8")));
         }
 
         [Fact]

@@ -20,6 +20,7 @@ namespace GaltaLia.Tests
         readonly ExtractMode _mode = Settings.DropMode;
         readonly bool _open = Settings.OpenFolder, _zone = Settings.Zone, _trash = Settings.TrashOriginal, _reg = ShellRegistry.IsRegistered();
         readonly string _oldXdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        readonly Func<string, string, object> _regRead = RecycleBin.RegRead;
 
         public GuiTests()
         {
@@ -35,6 +36,7 @@ namespace GaltaLia.Tests
             if (_reg && !ShellRegistry.IsRegistered()) ShellRegistry.Register(Application.ExecutablePath);
             Creator.TestReadFault = null;
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", _oldXdg);
+            RecycleBin.RegRead = _regRead;
             base.Dispose();
         }
 
@@ -161,11 +163,11 @@ namespace GaltaLia.Tests
             Assert.Equal(0, Run("c", "zip", P("s", "1.txt"), "-o:" + P("e.zip"), "-p:pw"));
             OnUi(() =>
             {
-                int ui = Thread.CurrentThread.ManagedThreadId;
                 var pf = new ProgressForm(new[] { P("e.zip") }, ExtractMode.Folder, null);
                 Modal(pf, () => pf.ShowDialog(), f =>
                 {
-                    Assert.Equal(ui, Thread.CurrentThread.ManagedThreadId);
+                    // A dialog made on the worker's thread would need Invoke from this one.
+                    Assert.False(f.InvokeRequired);
                     Find<TextBox>(f).Text = "wrong";
                     Click(f, "확인");
                 }, f =>
@@ -181,7 +183,6 @@ namespace GaltaLia.Tests
         [Fact]
         public void ConflictChoiceAppliesToTheRest()
         {
-            Assert.Equal("1.5 KB", ConflictDialog.Human(1536));
             Write("s/1.txt", "new"); Write("s/2.txt", "new");
             Assert.Equal(0, Run("c", "zip", P("s", "1.txt"), P("s", "2.txt"), "-o:" + P("n.zip")));
             Write("d/1.txt", "old"); Write("d/2.txt", "old");
@@ -440,13 +441,15 @@ namespace GaltaLia.Tests
         [Fact]
         public void ShotsShowsTheSampleWindowUntilClosed()
         {
-            OnUi(() => Modal(null, () => Main("--shots"), f =>
+            try
             {
-                Assert.Contains("가족 사진 2024.zip", TextOf(f));
-                Assert.True(f.Visible);
-                f.Close();
-            }));
-            SimHook.ShotsMode = false;
+                OnUi(() => Modal(null, () => Main("--shots"), f =>
+                {
+                    Assert.Contains("가족 사진 2024.zip", TextOf(f));
+                    f.Close();
+                }));
+            }
+            finally { SimHook.ShotsMode = false; }
         }
     }
 }

@@ -10,9 +10,10 @@ namespace GaltaLia.Tests
     public class RecycleTests : TestKit
     {
         readonly string _oldXdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        readonly Func<string, string, object> _regRead = RecycleBin.RegRead;
 
         public RecycleTests() { Environment.SetEnvironmentVariable("XDG_DATA_HOME", P("xdg")); }
-        public override void Dispose() { Environment.SetEnvironmentVariable("XDG_DATA_HOME", _oldXdg); RecycleBin.RegRead = (s, n) => null; base.Dispose(); }
+        public override void Dispose() { Environment.SetEnvironmentVariable("XDG_DATA_HOME", _oldXdg); RecycleBin.RegRead = _regRead; base.Dispose(); }
 
         string[] Trashed() { return Directory.Exists(P("xdg", "Trash", "files")) ? Directory.GetFileSystemEntries(P("xdg", "Trash", "files")).Select(Path.GetFileName).OrderBy(x => x).ToArray() : new string[0]; }
 
