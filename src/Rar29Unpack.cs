@@ -290,7 +290,7 @@ namespace GaltaLia
                 rawFilter = n;
             }
             else rawFilter = _lastFilter;
-            if (rawFilter > _filterTypes.Count || rawFilter > _oldFilterLen.Count) return false;
+            if (rawFilter < 0 || rawFilter > _filterTypes.Count || rawFilter > _oldFilterLen.Count) return false;
             _lastFilter = rawFilter;
 
             bool newFilter = rawFilter == _filterTypes.Count;

@@ -573,38 +573,48 @@ namespace GaltaLia
 
             var ins = new Stream[c.NumIn];
             var inSizes = new long[c.NumIn];
-            for (int i = 0; i < c.NumIn; i++)
+            // Streams already opened for this coder are closed when a later input or the
+            // decoder itself fails.
+            try
             {
-                int pi = first + i;
-                var bo = f.Bonds.FirstOrDefault(x => x[0] == pi);
-                if (bo != null)
+                for (int i = 0; i < c.NumIn; i++)
                 {
-                    ins[i] = CoderStream(fs, a, f, bo[1], password, depth + 1);
-                    // A bound input's size is the unpack size of the coder that feeds it.
-                    inSizes[i] = f.UnpackSizes[bo[1]];
+                    int pi = first + i;
+                    var bo = f.Bonds.FirstOrDefault(x => x[0] == pi);
+                    if (bo != null)
+                    {
+                        ins[i] = CoderStream(fs, a, f, bo[1], password, depth + 1);
+                        // A bound input's size is the unpack size of the coder that feeds it.
+                        inSizes[i] = f.UnpackSizes[bo[1]];
+                    }
+                    else
+                    {
+                        int pk = Array.IndexOf(f.Packed, pi);
+                        if (pk < 0 || f.FirstPack + pk >= a.PackSizes.Length) throw Bad();
+                        long pos = a.PackPos[f.FirstPack + pk];
+                        long len = a.PackSizes[f.FirstPack + pk];
+                        // The second test catches a position plus length that wraps past
+                        // long.MaxValue.
+                        if (pos + len > fs.Length || pos + len < pos)
+                            throw new InvalidDataException("7z 압축 자료가 파일 밖을 가리킵니다(잘렸거나 손상).");
+                        ins[i] = new SubStream(fs, pos, len);
+                        inSizes[i] = len;
+                    }
                 }
-                else
+                long outSize = f.UnpackSizes[ci];
+                // 나가는 크기가 0이면 입력 흐름을 닫고 빈 흐름을 돌려줘요.
+                if (outSize == 0)
                 {
-                    int pk = Array.IndexOf(f.Packed, pi);
-                    if (pk < 0 || f.FirstPack + pk >= a.PackSizes.Length) throw Bad();
-                    long pos = a.PackPos[f.FirstPack + pk];
-                    long len = a.PackSizes[f.FirstPack + pk];
-                    // The second test catches a position plus length that wraps past
-                    // long.MaxValue.
-                    if (pos + len > fs.Length || pos + len < pos)
-                        throw new InvalidDataException("7z 압축 자료가 파일 밖을 가리킵니다(잘렸거나 손상).");
-                    ins[i] = new SubStream(fs, pos, len);
-                    inSizes[i] = len;
+                    foreach (var s in ins) s.Dispose();
+                    return new SzExact(new MemoryStream(new byte[0]), 0);
                 }
+                return new SzExact(Decoder(c, ins, inSizes, outSize, password), outSize);
             }
-            long outSize = f.UnpackSizes[ci];
-            // 나가는 크기가 0이면 입력 흐름을 닫고 빈 흐름을 돌려줘요.
-            if (outSize == 0)
+            catch
             {
-                foreach (var s in ins) s.Dispose();
-                return new SzExact(new MemoryStream(new byte[0]), 0);
+                foreach (var s in ins) if (s != null) s.Dispose();
+                throw;
             }
-            return new SzExact(Decoder(c, ins, inSizes, outSize, password), outSize);
         }
 
         static Stream Decoder(SzCoder c, Stream[] ins, long[] inSizes, long outSize, string password)

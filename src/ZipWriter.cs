@@ -299,6 +299,7 @@ namespace GaltaLia
             bool zip64 = expectedSize >= Z64Margin;
             long fileStart = _out.Position;
             WriteLocal(e, zip64);
+            DeflateStream df = null;
             try
             {
                 Stream sink = new NoCloseStream(_out);   // Finish 전까진 출력이 열려 있어야 해요
@@ -306,7 +307,6 @@ namespace GaltaLia
                 if (e.Aes) { aes = new AesCtrStream(sink, _o.Password); sink = aes; }
                 var counter = new CountingStream(sink);
                 Stream pipe = counter;
-                DeflateStream df = null;
                 if (!store)
                 {
                     df = new DeflateStream(counter, _o.Level <= 4 ? CompressionLevel.Fastest : CompressionLevel.Optimal, true);
@@ -347,8 +347,10 @@ namespace GaltaLia
             }
             catch
             {
-                // Truncating to fileStart removes the header as well as any partial data. Failures
-                // while truncating are swallowed so the original exception is what propagates.
+                // The deflater's native state is released first; its last block is cut off with the
+                // rest. Truncating to fileStart removes the header as well as any partial data.
+                // Failures here are swallowed so the original exception is what propagates.
+                try { if (df != null) df.Dispose(); } catch (IOException) { }
                 try { _out.SetLength(fileStart); _out.Position = fileStart; } catch (IOException) { } catch (NotSupportedException) { }
                 throw;
             }
