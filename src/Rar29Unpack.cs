@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 namespace GaltaLia
@@ -26,13 +27,13 @@ namespace GaltaLia
         private int _lowDistRep;
         private bool _tablesRead, _ppmBlock, _srcEnd;
         private Ppmd7 _ppm;
-        private System.IO.Stream _src;
+        private Stream _src;
         private readonly byte[] _in = new byte[(1 << 16) + 64];
 
         // ---- RarVM 필터
-        private readonly System.Collections.Generic.List<int> _filterTypes = new System.Collections.Generic.List<int>();
-        private readonly System.Collections.Generic.List<uint> _oldFilterLen = new System.Collections.Generic.List<uint>();
-        private readonly System.Collections.Generic.List<Filter> _stack = new System.Collections.Generic.List<Filter>();
+        private readonly List<int> _filterTypes = new List<int>();
+        private readonly List<uint> _oldFilterLen = new List<uint>();
+        private readonly List<Filter> _stack = new List<Filter>();
         private readonly byte[] _vm = new byte[VmMemSize + 8];
 
         // ---- 출력 큐: 풀어낸 것을 Read 로 돌려준다
@@ -83,7 +84,7 @@ namespace GaltaLia
             Array.Clear(_in, _inLen, _in.Length - _inLen);
         }
 
-        private void CheckOver() { if (_srcEnd && _inAddr > _inLen + LowDistRepCount) throw Bad(); }
+        private void CheckOver() { if (_srcEnd && _inAddr > _inLen + 16) throw Bad(); }
         private uint GetBits()
         {
             uint v = ((uint)_in[_inAddr] << 16) | ((uint)_in[_inAddr + 1] << 8) | _in[_inAddr + 2];
@@ -100,10 +101,10 @@ namespace GaltaLia
             Array.Clear(h.Num, 0, h.Num.Length);
             h.Pos[0] = 0; h.Len[0] = 0;
             uint t = 0;
-            for (int i = 1; i < LowDistRepCount; i++)
+            for (int i = 1; i < 16; i++)
             {
                 t += cnt[i];
-                h.Len[i] = t << (LowDistRepCount - i);
+                h.Len[i] = t << (16 - i);
                 t *= 2;
                 h.Pos[i] = h.Pos[i - 1] + cnt[i - 1];
             }
@@ -121,7 +122,7 @@ namespace GaltaLia
             int len = 15;
             for (int i = 1; i < 15; i++) if (bits < h.Len[i]) { len = i; break; }
             AddBits(len);
-            uint dist = (bits - h.Len[len - 1]) >> (LowDistRepCount - len);
+            uint dist = (bits - h.Len[len - 1]) >> (16 - len);
             uint pos = h.Pos[len] + dist;
             if (pos >= h.Max) pos = 0;
             return h.Num[pos];
@@ -409,8 +410,8 @@ namespace GaltaLia
                                     int startPos = i * 41 + 5;
                                     if (ItGet(q, startPos + 37, 4) == 5)
                                     {
-                                        uint oldOffset = ItGet(q, startPos + 13, BC);
-                                        ItSet(q, (oldOffset - fileOff) & 0xFFFFF, startPos + 13, BC);
+                                        uint oldOffset = ItGet(q, startPos + 13, 20);
+                                        ItSet(q, (oldOffset - fileOff) & 0xFFFFF, startPos + 13, 20);
                                     }
                                 }
                             }

@@ -1,5 +1,4 @@
 using System;
-using System.Security.Cryptography;
 namespace GaltaLia
 {
     /// <summary>SHA-1 as RAR uses it. On request, the last sixteen schedule words of each whole block
@@ -24,38 +23,38 @@ namespace GaltaLia
             return k;
         }
 
-        void Transform(byte[] b, int off, bool writeBack)
+        void Transform(byte[] block, int off, bool writeBack)
         {
             uint[] w = _w;
             int i;
             for (i = 0; i < 16; i++)
-                w[i] = ((uint)b[off + 4 * i] << 24) | ((uint)b[off + 4 * i + 1] << 16) | ((uint)b[off + 4 * i + 2] << 8) | b[off + 4 * i + 3];
+                w[i] = ((uint)block[off + 4 * i] << 24) | ((uint)block[off + 4 * i + 1] << 16) | ((uint)block[off + 4 * i + 2] << 8) | block[off + 4 * i + 3];
             for (int t = 16; t < 80; t++)
             {
                 uint v = w[t - 3] ^ w[t - 8] ^ w[t - 14] ^ w[t - 16];
                 w[t] = (v << 1) | (v >> 31);
             }
-            uint a = _h[0], c = _h[1], d = _h[2], e = _h[3], f = _h[4];
+            uint a = _h[0], b = _h[1], c = _h[2], d = _h[3], e = _h[4];
             for (int t = 0; t < 80; t++)
             {
-                uint fn, ctk;
-                if (t < 20) { fn = (c & d) | (~c & e); ctk = 0x5A827999; }
-                else if (t < 40) { fn = c ^ d ^ e; ctk = 0x6ED9EBA1; }
-                else if (t < 60) { fn = (c & d) | (c & e) | (d & e); ctk = 0x8F1BBCDC; }
-                else { fn = c ^ d ^ e; ctk = 0xCA62C1D6; }
-                uint x = ((a << 5) | (a >> 27)) + fn + f + ctk + w[t];
-                f = e; e = d; d = (c << 30) | (c >> 2); c = a; a = x;
+                uint f, k;
+                if (t < 20) { f = (b & c) | (~b & d); k = 0x5A827999; }
+                else if (t < 40) { f = b ^ c ^ d; k = 0x6ED9EBA1; }
+                else if (t < 60) { f = (b & c) | (b & d) | (c & d); k = 0x8F1BBCDC; }
+                else { f = b ^ c ^ d; k = 0xCA62C1D6; }
+                uint x = ((a << 5) | (a >> 27)) + f + e + k + w[t];
+                e = d; d = c; c = (b << 30) | (b >> 2); b = a; a = x;
             }
-            _h[0] += a; _h[1] += c; _h[2] += d; _h[3] += e; _h[4] += f;
+            _h[0] += a; _h[1] += b; _h[2] += c; _h[3] += d; _h[4] += e;
             // Words 64 to 79 go back low byte first, over the very block that was hashed.
             if (writeBack)
                 for (int p = 0; p < 16; p++)
                 {
                     uint word = w[64 + p];
-                    b[off + 4 * p] = (byte)word;
-                    b[off + 4 * p + 1] = (byte)(word >> 8);
-                    b[off + 4 * p + 2] = (byte)(word >> 16);
-                    b[off + 4 * p + 3] = (byte)(word >> 24);
+                    block[off + 4 * p] = (byte)word;
+                    block[off + 4 * p + 1] = (byte)(word >> 8);
+                    block[off + 4 * p + 2] = (byte)(word >> 16);
+                    block[off + 4 * p + 3] = (byte)(word >> 24);
                 }
         }
 
