@@ -75,11 +75,11 @@ namespace GaltaLia
             try
             {
                 if (!IsSevenZ(fs)) return false;
-                var m = SevenZip.Open(fs, null, true);
+                var m = Open(fs, null, true);
                 // An encrypted archive or a PPMd or ARM64 coder anywhere needs the own engine (libarchive
                 // before 3.7 knows no ARM64). An encrypted list without a password raises
                 // WrongPasswordException, which also answers true.
-                return m.Encrypted || m.Folders.Any(f => f.Coders.Any(c => c.Id == SevenZip.IdPpmd || c.Id == SevenZip.IdArm64));
+                return m.Encrypted || m.Folders.Any(f => f.Coders.Any(c => c.Id == IdPpmd || c.Id == IdArm64));
             }
             catch (WrongPasswordException) { return true; }
             catch (Exception) { return false; } // 손상 등
@@ -126,7 +126,7 @@ namespace GaltaLia
             if (size == 0) return arch; // 빈 보따리
 
             // 목록 위치와 크기가 파일 안에 드는지 먼저 살펴요.
-            if (off < 0 || size < 0 || size > MaxHeader || (long)32 + off + size > fs.Length || (long)32 + off < (long)32)
+            if (off < 0 || size < 0 || size > MaxHeader || 32 + off + size > fs.Length || 32 + off < 32)
                 throw new InvalidDataException("7z 목록 위치가 잘못됐습니다(파일이 잘렸거나 손상).");
 
             var b = new byte[size];
@@ -205,14 +205,6 @@ namespace GaltaLia
                 b = dec;
                 depth++;
             }
-        }
-
-        /// <summary>풀린 목록 바이트를 읽어 보따리에 채워요.</summary>
-        public static void ReadHeaderPublic(byte[] head, SzArchive a)
-        {
-            var c = new SzBuf(head);
-            if (c.Byte() != kHeader) throw Bad();
-            ReadHeader(c, a);
         }
 
         static void ReadHeader(SzBuf b, SzArchive a)
@@ -355,16 +347,16 @@ namespace GaltaLia
             int totalIn = 0;
             for (int i = 0; i < numCoders; i++)
             {
-                byte area = b.Byte();
+                byte flags = b.Byte();
                 // Low nibble: ID length. 0x10: explicit input and output counts follow. 0x20:
                 // properties follow.
-                if ((area & 0x80) != 0) throw new UnsupportedArchiveException("이 7z 의 풀기 방식 적음 꼴은 아직 모릅니다.");
-                var id = b.Bytes(area & 0x0F);
+                if ((flags & 0x80) != 0) throw new UnsupportedArchiveException("이 7z 의 풀기 방식 적음 꼴은 아직 모릅니다.");
+                var id = b.Bytes(flags & 0x0F);
                 int numIn = 1, numOut = 1;
-                if ((area & 0x10) != 0) { numIn = b.Count(64); numOut = b.Count(64); }
+                if ((flags & 0x10) != 0) { numIn = b.Count(64); numOut = b.Count(64); }
                 if (numOut != 1) throw new UnsupportedArchiveException("이 7z 의 코더 꼴(나가는 칸 여럿)은 아직 풀지 못합니다.");
                 if (numIn < 1) throw Bad(); // 입력 칸 0개 코더는 손상
-                var props = (area & 0x20) != 0 ? b.Bytes(b.Count()) : new byte[0];
+                var props = (flags & 0x20) != 0 ? b.Bytes(b.Count()) : new byte[0];
                 // BitConverter.ToString gives uppercase hex joined by dashes. Removing the dashes
                 // makes bytes 03 01 01 read as "030101", which matches the Id constants.
                 f.Coders.Add(new SzCoder { Id = BitConverter.ToString(id).Replace("-", ""), NumIn = numIn, Props = props });
@@ -545,7 +537,7 @@ namespace GaltaLia
                 }
                 // Times are FILETIME ticks. FromFileTimeUtc throws past DateTime.MaxValue, so
                 // out-of-range values and zero leave MTimeUtc unset.
-                if (mtime != null && mtime[i] != null) { long t = mtime[i].Value; if (t > 0 && (ulong)t < (ulong)DateTime.MaxValue.ToFileTimeUtc()) e.MTimeUtc = DateTime.FromFileTimeUtc(t); }
+                if (mtime != null && mtime[i] != null) { long t = mtime[i].Value; if (t > 0 && t < DateTime.MaxValue.ToFileTimeUtc()) e.MTimeUtc = DateTime.FromFileTimeUtc(t); }
                 a.Entries.Add(e);
             }
             // Every stream listed in the streams info must belong to some entry.
@@ -625,22 +617,20 @@ namespace GaltaLia
                     return ins[0];
                 case IdLzma:
                     if (c.Props.Length < 5) throw Bad();
-                    byte prop = c.Props[0];
                     uint dict = BitConverter.ToUInt32(c.Props, 1);
                     // Example: a dictionary of 3,000,000 becomes 4,194,304 in the header.
                     uint blk = 4096; while (blk < dict && blk < (1u << 30)) blk <<= 1; // 사전 크기를 2의 거듭제곱으로 올림(1GB 상한)
                     // This builds the 13-byte .lzma header: properties byte, 4-byte dictionary
                     // size, 8-byte unpacked size.
                     var alone = new byte[13];
-                    alone[0] = prop;
+                    alone[0] = c.Props[0];
                     Buffer.BlockCopy(BitConverter.GetBytes(blk), 0, alone, 1, 4);
                     Buffer.BlockCopy(BitConverter.GetBytes(outSize), 0, alone, 5, 8);
                     return new LibFilterStream(ins[0], alone);
                 case IdLzma2:
                     // LZMA2 dictionary properties above 40 are outside the xz range.
                     if (c.Props.Length < 1 || c.Props[0] > 40) throw Bad();
-                    byte d = c.Props[0];
-                    XzWrap(d, inSizes[0], outSize, out var pre, out var post);
+                    XzWrap(c.Props[0], inSizes[0], outSize, out var pre, out var post);
                     return new LibFilterStream(ins[0], pre, post);
                 case IdDeflate:
                     return new DeflateStream(ins[0], CompressionMode.Decompress);
@@ -657,9 +647,8 @@ namespace GaltaLia
                 case IdArmt:
                     return new SzFilterStream(ins[0], new SzArmt());
                 case IdDelta:
-                    var src = ins[0];
                     int dist = c.Props.Length == 0 ? 1 : c.Props[0] + 1; // 0~255 → 1~256
-                    return new SzFilterStream(src, new SzDelta(dist));
+                    return new SzFilterStream(ins[0], new SzDelta(dist));
                 case IdBcj2:
                     // BCJ2 takes its main stream plus three side streams, in that order.
                     if (ins.Length != 4) throw Bad();

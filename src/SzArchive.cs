@@ -16,7 +16,7 @@ namespace GaltaLia
         public long[] UnpackSizes;                               // size of each coder's output
         public uint? Crc;
         public int FirstPack;
-        public bool Encrypted => Coders.Any(c => c.Id == "06F10701");   // AES-256
+        public bool Encrypted => Coders.Any(c => c.Id == SevenZip.IdAes);
         /// <summary>The coder whose output leaves the folder.</summary>
         public int MainCoder()
         {
