@@ -150,20 +150,19 @@ namespace GaltaLia
             // The 64 spare bytes cover the largest extra set: 20 for ZIP64, 9 for the timestamp
             // and 11 for AES.
             var hdr = new byte[30 + e.Name.Length + 64];
-            int o = 0;
-            P32(hdr, 0, 0x04034b50); o = 30;
+            P32(hdr, 0, 0x04034b50);
             // Version 51 is needed for AES, 45 for ZIP64, and 20 otherwise.
-            int ver = e.Aes ? 51 : (zip64 ? 45 : (e.Dir ? 20 : 20));
+            int ver = e.Aes ? 51 : (zip64 ? 45 : 20);
             P16(hdr, 4, ver);
             // Bit 0 marks the entry as encrypted. Method 99 together with the 0x9901 extra carries
             // the real method.
-            P16(hdr, 6, (int)(e.Flags | (e.Aes ? 1 : 0)));
+            P16(hdr, 6, e.Flags | (e.Aes ? 1 : 0));
             P16(hdr, 8, e.Aes ? 99 : e.Method);
             P16(hdr, 10, e.DosTime); P16(hdr, 12, e.DosDate);
             if (zip64) { P32(hdr, 18, 0xFFFFFFFFu); P32(hdr, 22, 0xFFFFFFFFu); }
             P16(hdr, 26, e.Name.Length);
             Buffer.BlockCopy(e.Name, 0, hdr, 30, e.Name.Length);
-            int extStart = o = 30 + e.Name.Length;
+            int o = 30 + e.Name.Length, extStart = o;
             // The ZIP64 extra is 4 header bytes plus 16 bytes left zero here (uncompressed then
             // compressed size). PatchLocal fills these later.
             if (zip64) { P16(hdr, o, 0x0001); P16(hdr, o + 2, 16); o += 20; }
@@ -375,7 +374,7 @@ namespace GaltaLia
                 P32(core, 0, 0x02014b50);
                 P16(core, 4, need64 || e.Aes ? (e.Aes ? 51 : 45) : 20);
                 P16(core, 6, e.Aes ? 51 : (need64 || e.Zip64Local ? 45 : 20));
-                P16(core, 8, (int)(e.Flags | (e.Aes ? 1 : 0)));
+                P16(core, 8, e.Flags | (e.Aes ? 1 : 0));
                 P16(core, 10, e.Aes ? 99 : e.Method);
                 P16(core, 12, e.DosTime); P16(core, 14, e.DosDate);
                 P32(core, 16, e.Crc);
@@ -488,7 +487,7 @@ namespace GaltaLia
         {
             _s = sink;
             var salt = new byte[16];
-            using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create()) rng.GetBytes(salt);
+            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(salt);
             byte[] key;
             using (var kdf = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(password), salt, 1000))
             {
