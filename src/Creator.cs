@@ -455,7 +455,7 @@ namespace GaltaLia
                     }
                 }
                 if (o.Format == CreateFormat.Zip) { WriteZip(run, items, fs, o, ct); run.R.Engine = "자체 ZIP 작성기(Deflate" + (o.Password != null ? " + AES-256" : "") + ")"; }
-                else { WriteLib(run, items, fs, o, ct, total); run.R.Engine = "libarchive(" + FormatLabel(o.Format) + ")"; }
+                else { WriteLib(run, items, fs, o, ct); run.R.Engine = "libarchive(" + FormatLabel(o.Format) + ")"; }
                 // The data is flushed through to disk before the length is read and the file is
                 // renamed.
                 fs.Flush(true);
@@ -586,8 +586,6 @@ namespace GaltaLia
             return ex is IOException || ex is UnauthorizedAccessException || ex is System.Security.SecurityException
                 || ex is ArgumentException || ex is NotSupportedException;
         }
-
-        private static void Count(Run run, long n) { run.P.Done += n; }
 
         // 원본을 연다. 열지 못하면 실패로 적고 null 을 돌려준다.
         private static FileStream OpenSource(Run run, Item it)
@@ -732,7 +730,7 @@ namespace GaltaLia
         /// <summary>
         /// 읽다 실패한 파일이 있으면 그 파일을 빼고 처음부터 다시 만든다(최대 100번).
         /// </summary>
-        private static void WriteLib(Run run, List<Item> items, FileStream fs, CreateOptions o, CancellationToken ct, long total)
+        private static void WriteLib(Run run, List<Item> items, FileStream fs, CreateOptions o, CancellationToken ct)
         {
             int guard = 0;
             for (;;)
