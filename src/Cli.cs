@@ -275,7 +275,7 @@ namespace GaltaLia
             // caller rejects that as empty.
             if (Console.IsInputRedirected) return Console.In.ReadLine();
             Console.Error.Write("암호: ");
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             while (true)
             {
                 // Intercepting the key keeps it from being echoed to the screen.

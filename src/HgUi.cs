@@ -122,8 +122,8 @@ internal sealed class HgBar : Control {
         // The segment moves 1 px per 5 ms and wraps over width+seg, entering from fully off the
         // left; a 200 px width gives seg 50 and a 250 px cycle.
         int x = (int)((Environment.TickCount / 5L) % (rc.Width + seg)) - seg;
-        Rectangle seg2 = Rectangle.Intersect(new Rectangle(rc.X + x, rc.Y, seg, rc.Height), rc);
-        if (seg2.Width > 0) g.FillRectangle(br, seg2);
+        Rectangle shown = Rectangle.Intersect(new Rectangle(rc.X + x, rc.Y, seg, rc.Height), rc);
+        if (shown.Width > 0) g.FillRectangle(br, shown);
       } else if (_value > 0) {
         // The long product avoids int overflow; width 200, value 30 and max 120 fill 50 px.
         g.FillRectangle(br, rc.X, rc.Y, (int)((long)rc.Width * _value / _max), rc.Height);

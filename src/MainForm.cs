@@ -31,7 +31,7 @@ namespace GaltaLia
 
             var caps = new Label
             {
-                Text = "광고 없는 압축 풀기 · 인터넷 연결 없음 · 0.4.2",
+                Text = "광고 없는 압축 풀기 · 인터넷 연결 없음 · " + AppInfo.Version,
                 ForeColor = Theme.Muted,
                 Location = new Point(22, 46),
                 AutoSize = true,

@@ -22,7 +22,7 @@ namespace GaltaLia
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         struct SHFILEOPSTRUCT { public IntPtr hwnd; public uint wFunc; [MarshalAs(UnmanagedType.LPWStr)] public string pFrom, pTo; public ushort fFlags; public bool fAnyOperationsAborted; public IntPtr hNameMappings; [MarshalAs(UnmanagedType.LPWStr)] public string lpszProgressTitle; }
         [DllImport("shell32.dll", CharSet = CharSet.Unicode)] static extern int SHFileOperation(ref SHFILEOPSTRUCT op);
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)] static extern bool GetVolumeNameForVolumeMountPoint(string root, System.Text.StringBuilder name, int len);
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)] static extern bool GetVolumeNameForVolumeMountPoint(string root, StringBuilder name, int len);
 
         /// <summary>The Recycle Bin settings are read from the registry through this lookup, so a test can
         /// swap it for fake values.</summary>
@@ -30,15 +30,14 @@ namespace GaltaLia
         /// <summary>
         /// Any failure to open or read the key counts as no value.
         /// </summary>
-        static object DefaultRegRead(string sub, string name) { try { using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(sub)) return k == null ? null : k.GetValue(name); } catch (Exception) { return null; } }
-        public static string VolumeGuidOf(string root) { return VolumeGuid(root); }
+        static object DefaultRegRead(string sub, string name) { try { using (var k = Registry.CurrentUser.OpenSubKey(sub)) return k == null ? null : k.GetValue(name); } catch (Exception) { return null; } }
         static string VolumeGuid(string root)
         {
-            var sb = new System.Text.StringBuilder(64);
+            var sb = new StringBuilder(64);
             // root must end in a backslash, as Path.GetPathRoot gives it. The name comes back as a
             // volume path, and only the braced GUID is kept to build the BitBucket key.
             if (!GetVolumeNameForVolumeMountPoint(root, sb, sb.Capacity)) return null;
-            var m = System.Text.RegularExpressions.Regex.Match(sb.ToString(), @"Volume(\{[0-9a-fA-F\-]+\})");
+            var m = Regex.Match(sb.ToString(), @"Volume(\{[0-9a-fA-F\-]+\})");
             return m.Success ? m.Groups[1].Value : null;
         }
         // Every guard reads the setting that disables it as a number, so one returning nothing
@@ -116,7 +115,7 @@ namespace GaltaLia
 
         public static bool Send(string path, out string why)
         {
-            string full = Path.GetFullPath(path); why = null;
+            string full = Path.GetFullPath(path);
             // The checks run before the shell is called, so a refused item is never handed to it.
             why = WhyNot(path);
             if (why != null) return false;
